@@ -54,6 +54,12 @@ namespace HomesteadUpdater
             return copy;
         }
 
+        // A missing key reads as "", the starting value of every string field in a manifest.
+        public static string Str(Dictionary<string, object> d, string key)
+        {
+            return Str(d, key, "");
+        }
+
         public static string Str(Dictionary<string, object> d, string key, string fallback)
         {
             object v;

@@ -55,12 +55,16 @@ namespace HomesteadUpdater
                     return false;
                 }
 
-                // The running executable's path, which is the file the swap overwrites.
-                string self = Process.GetCurrentProcess().MainModule.FileName;
+                // The running executable's path, which is the file the swap overwrites. The entry
+                // assembly names the exe under both .NET Framework and Mono, where the process's
+                // main module is the runtime.
+                string self = System.Reflection.Assembly.GetEntryAssembly().Location;
                 string swapper = Path.Combine(Path.GetTempPath(), "homestead-updater-swap-" + id + ".exe");
                 // Two copies are made: one runs as the swapper and the other is the source it
                 // copies from, so the source is never the file locked by the running swapper.
                 File.Copy(staged, swapper, true);
+                // The exe's config goes beside the swapper too: under Mono it maps AttachConsole.
+                if (File.Exists(self + ".config")) File.Copy(self + ".config", swapper + ".config", true);
                 Swap.ClearLog();
                 // Paths are quoted so spaces survive, and the verified hash is passed along with
                 // them.
