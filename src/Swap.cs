@@ -47,7 +47,8 @@ namespace HomesteadUpdater
 
             try
             {
-                File.WriteAllText(LogPath, DateTime.Now.ToString("s") + " swap " + from + " -> " + to + "\r\n");
+                ClearLog();
+                Write("swap " + from + " -> " + to);
                 WaitForExit(int.Parse(pid));
 
                 string hash = Hashing.Sha256(from);

@@ -10,14 +10,22 @@ namespace HomesteadUpdater.Tests
 {
     public class SwapTests
     {
-        static int EndedPid()
+        // Swaps new.exe over old.exe as SelfUpdate.Apply starts it, with the pid of a process that
+        // has ended, and the staged file's own hash or another.
+        static int SwapWith(TestFolder t, bool matchingHash, out string from, out string to)
         {
+            from = Path.Combine(t.Root, "new.exe");
+            to = Path.Combine(t.Root, "old.exe");
+            File.WriteAllText(from, "new updater");
+            File.WriteAllText(to, "old updater");
+            int pid;
             using (Process p = Process.Start(new ProcessStartInfo(typeof(Release).Assembly.Location, "--version") { UseShellExecute = false, RedirectStandardOutput = true }))
             {
                 p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
-                return p.Id;
+                pid = p.Id;
             }
+            return Swap.Run(new[] { "--swap", "--from", from, "--to", to, "--wait-pid", pid.ToString(), "--sha", matchingHash ? Hashing.Sha256(from) : "00" });
         }
 
         [Fact]
@@ -25,11 +33,8 @@ namespace HomesteadUpdater.Tests
         {
             using (TestFolder t = new TestFolder())
             {
-                string from = Path.Combine(t.Root, "new.exe"), to = Path.Combine(t.Root, "old.exe");
-                File.WriteAllText(from, "new updater");
-                File.WriteAllText(to, "old updater");
-                int code = Swap.Run(new[] { "--swap", "--from", from, "--to", to, "--wait-pid", EndedPid().ToString(), "--sha", Hashing.Sha256(from) });
-                Assert.Equal(0, code);
+                string from, to;
+                Assert.Equal(0, SwapWith(t, true, out from, out to));
                 Assert.Equal("new updater", File.ReadAllText(to));
                 Assert.Equal("", Swap.ReadLastFailure());
             }
@@ -40,11 +45,8 @@ namespace HomesteadUpdater.Tests
         {
             using (TestFolder t = new TestFolder())
             {
-                string from = Path.Combine(t.Root, "new.exe"), to = Path.Combine(t.Root, "old.exe");
-                File.WriteAllText(from, "new updater");
-                File.WriteAllText(to, "old updater");
-                int code = Swap.Run(new[] { "--swap", "--from", from, "--to", to, "--wait-pid", EndedPid().ToString(), "--sha", "00" });
-                Assert.Equal(1, code);
+                string from, to;
+                Assert.Equal(1, SwapWith(t, false, out from, out to));
                 Assert.Equal("old updater", File.ReadAllText(to));
 
                 string manifest = Path.Combine(t.Root, "latest.json");
