@@ -2,7 +2,7 @@
  * Finds launcher instances on this machine, counts how many of each instance's jars belong to the
  * release, picks one when the choice is unambiguous, and checks whether the game is running. Find
  * walks fixed per-user folders, or one override folder, and builds an Instance for each subfolder
- * that has a mods directory. Filter then narrows by launcher name, and Choose by profile name and
+ * (or the override folder itself) that has a mods directory. Filter then narrows by launcher name, and Choose by profile name and
  * pack presence. MatchingJars, filled by CountMatching, is what both ToString and Choose read to
  * tell which instances already hold the pack.
  */
@@ -86,8 +86,9 @@ namespace HomesteadUpdater
         {
             if (!Directory.Exists(root)) return;
             string[] dirs;
-            // An unreadable root yields no instances instead of an error.
-            try { dirs = Directory.GetDirectories(root); }
+            // An unreadable root yields no instances instead of an error. A root that is itself a
+            // game directory is the one instance.
+            try { dirs = GameDirFor(root) != null ? new[] { root } : Directory.GetDirectories(root); }
             catch (Exception) { return; }
             foreach (string dir in dirs)
             {

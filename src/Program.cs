@@ -126,9 +126,9 @@ namespace HomesteadUpdater
             if (Launchers.MinecraftRunning(out game))
             {
                 Out.Line("warning   Minecraft looks like it is running (" + game + "); close it first");
-                // Check mode and any --dry-run run only get the warning. Every other mode stops
-                // here unless --force is set.
-                if (options.Mode != Mode.Check && !options.DryRun && !options.Force)
+                // Check mode and a --dry-run install only get the warning. Every other mode stops
+                // here unless --force is set, as Revert changes files even with --dry-run.
+                if (options.Mode != Mode.Check && (!options.DryRun || options.Mode == Mode.Revert) && !options.Force)
                 {
                     Out.Line("[fail] refusing to change files while the game is open (pass --force to override)");
                     return 1;

@@ -66,6 +66,9 @@ namespace HomesteadUpdater.Tests
 
             TestFolder.Jar(mods, "gamma-1.0.jar");
             Assert.False(new Installer("", manifestPath, null).Plan(release, instance)[2].NeedsWork);
+
+            // --instances may also name the one instance folder itself.
+            Assert.Equal(mods, Assert.Single(Launchers.Find(release, Path.Combine(t.Root, "instances/pack"), "")).ModsDir);
         }
 
         [Fact]
