@@ -2,9 +2,9 @@
  * Finds launcher instances on this machine, counts how many of each instance's jars belong to the
  * release, picks one when the choice is unambiguous, and checks whether the game is running. Find
  * walks fixed per-user folders, or one override folder, and builds an Instance for each subfolder
- * (or the override folder itself) that has a mods directory. Filter then narrows by launcher name, and Choose by profile name and
- * pack presence. MatchingJars, filled by CountMatching, is what both ToString and Choose read to
- * tell which instances already hold the pack.
+ * (or the override folder itself) that has a mods directory. Filter then narrows by launcher name,
+ * and Choose by profile name and pack presence. MatchingJars, filled by CountMatching, is what
+ * both ToString and Choose read to tell which instances already hold the pack.
  */
 using System;
 using System.Collections.Generic;
