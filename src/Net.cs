@@ -29,7 +29,7 @@ namespace HomesteadUpdater
             // 60000.
             request.Timeout = timeoutSeconds * 1000;
             request.ReadWriteTimeout = timeoutSeconds * 1000;
-            request.UserAgent = "HomesteadUpdater/1.0.0";
+            request.UserAgent = "HomesteadUpdater/" + Release.Current;
             request.AllowAutoRedirect = true;
             // Never serve a cached release or signature: the whole point of
             // the check is to see what is actually on the server now.
@@ -58,7 +58,7 @@ namespace HomesteadUpdater
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Timeout = timeoutSeconds * 1000;
             request.ReadWriteTimeout = timeoutSeconds * 1000;
-            request.UserAgent = "HomesteadUpdater/1.0.0";
+            request.UserAgent = "HomesteadUpdater/" + Release.Current;
             request.CachePolicy = new System.Net.Cache.RequestCachePolicy(
                 System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())

@@ -18,9 +18,9 @@ namespace HomesteadUpdater
         public static bool IsNewer(Release release)
         {
             if (release == null || release.Updater.IsEmpty) return false;
-            // Compares the published version with 1.0.0, the version this build reports in Net's
-            // User-Agent; a published 1.0.1 gives true, 1.0.0 gives false.
-            return Release.CompareVersions(release.Updater.Version, "1.0.0") > 0;
+            // Compares the published version with this build's, which Net's User-Agent reports too;
+            // with 1.0.0 here, a published 1.0.1 gives true and 1.0.0 gives false.
+            return Release.CompareVersions(release.Updater.Version, Release.Current) > 0;
         }
 
         // The running copy cannot replace itself, so a copy is started from
