@@ -1,6 +1,6 @@
 /*
- * Verifies a detached RSA signature over a byte payload against the one certificate embedded as
- * Base64 in the class. Verify hashes the payload with SHA-256 and checks a PKCS#1 v1.5 signature
+ * Verifies a detached RSA signature over a byte payload against the one certificate pinned as
+ * Base64 in Config. Verify hashes the payload with SHA-256 and checks a PKCS#1 v1.5 signature
  * with that certificate's public key. It holds no state and decodes the certificate again on every
  * call. Cryptographic and Base64 faults come back as false with a reason in error; any other
  * exception type reaches the caller.
@@ -18,7 +18,7 @@ namespace HomesteadUpdater
     /// certificate travels with the program - one signed by any other key is rejected.</summary>
     internal static class Signer
     {
-        const string Certificate = "MIIEPjCCAqagAwIBAgIUThR5exw73Xo+hAsOI3ompM86fX0wDQYJKoZIhvcNAQELBQAwHDEaMBgGA1UEAwwRaG9tZXN0ZWFkLXJlbGVhc2UwHhcNMjYxMjE0MDgzNzUyWhcNMzYxMjExMDgzNzUyWjAcMRowGAYDVQQDDBFob21lc3RlYWQtcmVsZWFzZTCCAaIwDQYJKoZIhvcNAQEBBQADggGPADCCAYoCggGBAOITbfBpyHn0vVPz+EflM1WOvL1LpzInZuJZMoOglTKWBs07MdJaPSV5O5MJaN2632VVdaC26tpsj9CV7Qi0FG6HpYf7rb98+fyG5kqRHDyVg6VACM8zHtfTmxaza+DhJKHJL0If/HwbpQWS1vCzDdwNbEtkQITE4aKskKZsxJjSzfjlK+zh5nMYk9AVNLSwRdnE71QjOa2pkauJQ0jvqT6QQ63agZ8RWQuQBiA4tmEzMJoEQg4EhKeyNadKSMngcFF+LwJwrEUr9j/L9b/wYGjCM03GXRTBgkZu8Z6tmWT26VEdLdrMqObkeFeT8y/qI7z9bOHaNhMHcYXjz4v3BZa+AKHrbqGowuRET+uqyYCxgiptwHvS87papOMYjlscM/77HND21N3JXH7NhOqVqX7x2spHfmsLflss79BWB5qRzuUq39SovkDgf3FQPvmD5mbG7njJTuw9X3Lf6ajbkIThhNyzexlgwywfIqV61CfeaYyRjVQtrtRmSPVY+r7c0wIDAQABo3gwdjAdBgNVHQ4EFgQUe4OcBpEMIprBrIsujyJ1FUWYunswHwYDVR0jBBgwFoAUe4OcBpEMIprBrIsujyJ1FUWYunswDwYDVR0TAQH/BAUwAwEB/zAOBgNVHQ8BAf8EBAMCB4AwEwYDVR0lBAwwCgYIKwYBBQUHAwMwDQYJKoZIhvcNAQELBQADggGBAMFFxckc7gL6DTP6rDj57GTyhdJzxZSoLmUnKydZuaPwr80bBOj2Up/dlAz5PslWR3+EEs/BSBnRzpJplEKof9RvNc0QV+gJv0M6eJxZ1eitEvBb0Er9JrRMkwOHEDsHYWBTb+TlAqJr04EodcwyLFgK9CAeOxxGonlzEspRMlRRXjK6nig7lG4wrlvFoLIw2Lp9OHZRDkcEMfgAbH4iQ5k/0+V7QoQYJoYoWmfS5Pgo/iDq2eyI7HTJo+86jKDDQ8pa50FlNvQysaDmYelbPPwZTtuXUXVOlZr/1mBWm+9jKd2bDicxp/JuJM5/656DfXmwCngnElCYhhXt6Pnthe32HS/3MZqqHIToDa6eiuVXwh5DfX0+QnYv1JnHTEG3qG9uIry3UVFggHEpa1MYSALvEUWN3zH4YlvtB3yRui8V/iyQVeyMVDZk2n0nsEpDStP1O6spEIJ8O82IMgpoZFeGS0OcF9QxGD5ufy/hp5QJNStXlnkJOWrIpVpsfJVbng==";
+        const string Certificate = Config.PinnedCertB64;
 
         /// <summary>
         /// Returns true only when the signature matches. A well-formed signature that simply does
