@@ -15,8 +15,7 @@ namespace HomesteadUpdater
             using (SHA256 sha = SHA256.Create())
             using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                byte[] hash = sha.ComputeHash(stream);
-                return ToHex(hash);
+                return ToHex(sha.ComputeHash(stream));
             }
         }
 

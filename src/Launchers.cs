@@ -118,8 +118,7 @@ namespace HomesteadUpdater
             // A mods folder directly inside takes precedence over the minecraft and .minecraft
             // subfolders.
             if (Directory.Exists(Path.Combine(instanceDir, "mods"))) return instanceDir;
-            string[] roots = new[] { "minecraft", ".minecraft" };
-            foreach (string root in roots)
+            foreach (string root in new[] { "minecraft", ".minecraft" })
             {
                 string dir = Path.Combine(instanceDir, root);
                 if (Directory.Exists(Path.Combine(dir, "mods"))) return dir;
