@@ -154,7 +154,7 @@ namespace HomesteadUpdater
             int[] b = Numbers(right);
             // Missing parts count as zero, so '1.0' equals '1.0.0'. The first differing number
             // decides the order.
-            for (int i = Math.Max(a.Length, b.Length), n = 0; n < i; n++)
+            for (int count = Math.Max(a.Length, b.Length), n = 0; n < count; n++)
             {
                 int x = n < a.Length ? a[n] : 0;
                 int y = n < b.Length ? b[n] : 0;
