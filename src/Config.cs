@@ -4,7 +4,6 @@
  * Nothing here has behaviour or state; the class is static and every value is a compile-time
  * constant, so any change needs a rebuild.
  */
-using System;
 
 namespace HomesteadUpdater
 {

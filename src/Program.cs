@@ -7,12 +7,8 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
-using System.Management;
-using Microsoft.Win32;
 
 namespace HomesteadUpdater
 {

@@ -6,12 +6,9 @@
  * by their numeric parts first and their dash suffix second.
  */
 using System;
-using System.IO;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 
 namespace HomesteadUpdater
 {

@@ -6,10 +6,8 @@
  * exception type reaches the caller.
  */
 using System;
-using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Web.Script.Serialization;
 
 namespace HomesteadUpdater
 {
