@@ -44,7 +44,7 @@ namespace HomesteadUpdater
     /// <summary>latest.json - what to install and where it comes from.</summary>
     internal class Release
     {
-        public const string Current = "1.0.0";
+        public const string Current = Config.AppVersion;
 
         public int Schema = 1;
         public string Version = "";
