@@ -96,7 +96,7 @@ namespace HomesteadUpdater
                 // Unlike --apply-updater, a release without updater information is not an error
                 // here, and the run exits 0.
                 if (release.Updater.IsEmpty) { Out.Line("updater   this release carries no updater version"); return 0; }
-                if (Release.CompareVersions(release.Updater.Version, Release.Current) > 0) Out.Line("updater   " + release.Updater.Version + " is available (this copy is " + Release.Current + ")");
+                if (SelfUpdate.IsNewer(release)) Out.Line("updater   " + release.Updater.Version + " is available (this copy is " + Release.Current + ")");
                 else Out.Line("updater   this copy is current (" + Release.Current + ")");
                 return 0;
             }
